@@ -195,7 +195,7 @@ namespace AnalyticsPlugin {
 			var now = DateTime.UtcNow;
 			var currentTime = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0, DateTimeKind.Utc);
 
-			if (currentTime.Minute == 0) { // Every hour
+			if (currentTime.Minute == 0 && this._settings is not null) { // Every hour
 				PurgeOldRecords();
 			}
 			// Record metrics every 15 minutes

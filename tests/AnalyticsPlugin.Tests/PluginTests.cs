@@ -43,8 +43,8 @@ namespace AnalyticsPlugin.Tests {
 			return typeof(PluginMain).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(plugin, args);
 		}
 
-		private static UserEventArgs Leaving(string id, string name, string address) {
-			return new UserEventArgs(new SimpleUser { Id = id, Name = name, JoinTime = new DateTime(2026, 1, 2, 3, 4, 5), TimeLoggedIn = TimeSpan.FromMinutes(42), RemoteEndpoint = new IPEndPoint(IPAddress.Parse(address), 27015) });
+		private static UserEventArgs AnnLeaves() {
+			return new UserEventArgs(new SimpleUser { Id = "7", Name = "Ann", JoinTime = new DateTime(2026, 1, 2, 3, 4, 5), TimeLoggedIn = TimeSpan.FromMinutes(42), RemoteEndpoint = new IPEndPoint(IPAddress.Parse("198.51.100.7"), 27015) });
 		}
 
 		private void AddSession(string? name, string country, DateTime started, int seconds, bool first = false) {
@@ -133,14 +133,14 @@ namespace AnalyticsPlugin.Tests {
 			var settings = new Settings();
 			var plugin = await this.StartBehindTheCheck(settings);
 
-			Call(plugin, "UserList_UserLeaves", null, Leaving("7", "Ann", "198.51.100.7"));
+			Call(plugin, "UserList_UserLeaves", null, AnnLeaves());
 			Assert.Equal(0, this.store.Table<UserSession>().Count());
 			settings.Privacy.EnableAnalytics = true;
 			settings.Privacy.UserSpecificData = true;
-			Call(plugin, "UserList_UserLeaves", null, Leaving("7", "Ann", "198.51.100.7"));
-			Call(plugin, "UserList_UserLeaves", null, Leaving("7", "Ann", "198.51.100.7"));
+			Call(plugin, "UserList_UserLeaves", null, AnnLeaves());
+			Call(plugin, "UserList_UserLeaves", null, AnnLeaves());
 			settings.Privacy.UserSpecificData = false;
-			Call(plugin, "UserList_UserLeaves", null, Leaving("7", "Ann", "198.51.100.7"));
+			Call(plugin, "UserList_UserLeaves", null, AnnLeaves());
 
 			var sessions = this.store.Table<UserSession>().OrderBy(s => s.Ended).ToList();
 			Assert.Equal(new[] { true, false, false }, sessions.Select(s => s.FirstSession));

@@ -124,7 +124,7 @@ namespace AnalyticsPlugin {
 			if (!this._settings.Privacy.EnableAnalytics) {
 				return;
 			}
-			var isFirstSession = !this.datastore.Table<UserSession>().Any(s => s.UserId == e.User.Id);
+			var isFirstSession = this._settings.Privacy.UserSpecificData && !this.datastore.Table<UserSession>().Any(s => s.UserId == e.User.Id);
 			var country = GetCountryFromIP(e.User.RemoteEndpoint?.Address);
 
 			var session = new UserSession {

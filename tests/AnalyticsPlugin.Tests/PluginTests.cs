@@ -136,6 +136,7 @@ namespace AnalyticsPlugin.Tests {
 			Call(plugin, "UserList_UserLeaves", null, AnnLeaves());
 			Assert.Equal(0, this.store.Table<UserSession>().Count());
 			settings.Privacy.EnableAnalytics = true;
+			Call(plugin, "UserList_UserLeaves", null, AnnLeaves());
 			settings.Privacy.UserSpecificData = true;
 			Call(plugin, "UserList_UserLeaves", null, AnnLeaves());
 			Call(plugin, "UserList_UserLeaves", null, AnnLeaves());
@@ -143,10 +144,10 @@ namespace AnalyticsPlugin.Tests {
 			Call(plugin, "UserList_UserLeaves", null, AnnLeaves());
 
 			var sessions = this.store.Table<UserSession>().OrderBy(s => s.Ended).ToList();
-			Assert.Equal(new[] { true, false, false }, sessions.Select(s => s.FirstSession));
+			Assert.Equal(new[] { false, true, false, false }, sessions.Select(s => s.FirstSession));
 			Assert.All(sessions, s => Assert.Equal((new DateTime(2026, 1, 2, 3, 4, 5), TimeSpan.FromMinutes(42), "GB"), (s.Started, s.Length, s.Country)));
-			Assert.Equal(new[] { "Ann", "Ann", null }, sessions.Select(s => s.Username));
-			Assert.Equal(new[] { "7", "7", null }, sessions.Select(s => s.UserId));
+			Assert.Equal(new[] { null, "Ann", "Ann", null }, sessions.Select(s => s.Username));
+			Assert.Equal(new[] { null, "7", "7", null }, sessions.Select(s => s.UserId));
 		}
 
 		[Fact]

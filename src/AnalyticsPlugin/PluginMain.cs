@@ -105,7 +105,7 @@ namespace AnalyticsPlugin {
 				if (geoip_reader is null) {
 					return "XX"; // Unknown country
 				}
-				var response = geoip_reader.Find<Dictionary<string, System.Collections.Generic.Dictionary<string, object>>>(address, null);
+				var response = geoip_reader.Find<Dictionary<string, Dictionary<string, object>>>(address, null);
 				return response!["country"]["iso_code"].ToString();
 
 			} catch {

@@ -62,7 +62,7 @@ namespace AnalyticsPlugin {
 			// Download DB if we don't have it yet
 			if (!File.Exists(GeoIPDataFile)) {
 				log.Info("GeoIP database not found, downloading...");
-				var range = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1).AddMonths(-1);
+				var lastMonth = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1).AddMonths(-1);
 
 				RunningTask downloadTask = tasks.CreateTask(
 					"Downloading GeoIP database",
@@ -71,7 +71,7 @@ namespace AnalyticsPlugin {
 				);
 
 				if (!await Utilities.DownloadFileWithProgressAsync(
-						$"https://download.db-ip.com/free/dbip-country-lite-{range.Year}-{range.Month:00}.mmdb.gz",
+						$"https://download.db-ip.com/free/dbip-country-lite-{lastMonth.Year}-{lastMonth.Month:00}.mmdb.gz",
 						GeoIPDataFile, runningTask: null, useDLMUserAgent: true
 					)
 				) {
